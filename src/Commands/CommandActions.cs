@@ -645,9 +645,7 @@ public partial class CommandActions
             //Pobiera listę faktur samofakturowanych sprzedażowych od określonej daty
             private async Task<int> DownloadReferenceNumbersSFAsync(DateTime date, DateTime? dateTo, CancellationToken cancellationToken)
             {
-                // The command name logged here is that of the purchase query method, so both
-                // queries produce the same log label.
-                Log.Information("{command}: {date}", nameof(DownloadReferenceNumbersAsync), date);
+                Log.Information("{command}: {date}", nameof(DownloadReferenceNumbersSFAsync), date);
                 if(string.IsNullOrEmpty(ClientStatus.AccessToken))
                 {
                     Console.WriteLine("Brak tokenu dostępu. Wykonaj najpierw logowanie.");
@@ -669,7 +667,7 @@ public partial class CommandActions
                     DateRange = new DateRange
                     {
                         From = date,
-                        To = dateTo ?? DateTime.Now,
+                        To = dateTo.HasValue ? new DateTime(dateTo.Value.Year, dateTo.Value.Month, dateTo.Value.Day, 23, 59, 59) : DateTime.Now,
                         DateType = DateType.Invoicing
                     },
                     IsSelfInvoicing = true,
@@ -853,9 +851,7 @@ public partial class CommandActions
                 var sessionReferenceNumber = parseResult.GetValue<string?>("sessionReferenceNumber");
                 if(string.IsNullOrWhiteSpace(referenceNumber))
                 {
-                    // The message names ksefInvoiceNumber, although the value checked is the
-                    // reference number.
-                    Console.WriteLine("ksefInvoiceNumber jest wymagany");
+                    Console.WriteLine("referenceNumber jest wymagany");
                     return 1;
                 }
                 if(string.IsNullOrWhiteSpace(sessionReferenceNumber))
