@@ -129,9 +129,9 @@ public class KSeFClient : IKSeFClient
     public Task<OpenOnlineSessionResponse> OpenOnlineSessionAsync(OpenOnlineSessionRequest request, string accessToken, CancellationToken cancellationToken = default)
     {
         var nip = NipOf(accessToken);
-        var key = ServiceKey.Decrypt(Convert.FromBase64String(request.Encryption.EncryptedSymmetricKey), RSAEncryptionPadding.OaepSHA256);
+        var (key, iv) = KeyOf(request.Encryption);
         var referenceNumber = NewReference("SO");
-        _sessions[referenceNumber] = new OnlineSession(nip, key, Convert.FromBase64String(request.Encryption.InitializationVector));
+        _sessions[referenceNumber] = new OnlineSession(nip, key, iv);
         return Task.FromResult(new OpenOnlineSessionResponse(referenceNumber));
     }
 
@@ -212,8 +212,7 @@ public class KSeFClient : IKSeFClient
                 entry.Write(Encoding.UTF8.GetBytes(invoice.Xml!));
             }
         }
-        var key = ServiceKey.Decrypt(Convert.FromBase64String(request.Encryption.EncryptedSymmetricKey), RSAEncryptionPadding.OaepSHA256);
-        var iv = Convert.FromBase64String(request.Encryption.InitializationVector);
+        var (key, iv) = KeyOf(request.Encryption);
         var referenceNumber = NewReference("EX");
         // Each part is encrypted on its own, so that each can be decrypted as it is downloaded.
         var parts = archive.ToArray().Chunk(ExportPartSize)
@@ -246,6 +245,11 @@ public class KSeFClient : IKSeFClient
         $"{DateTime.Now:yyyyMMdd}-{kind}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(10))}";
 
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+
+    /// <summary>The AES key, decrypted with the service's private key, and the IV of a session or an export.</summary>
+    private static (byte[] Key, byte[] Iv) KeyOf(EncryptionInfo encryption) =>
+        (ServiceKey.Decrypt(Convert.FromBase64String(encryption.EncryptedSymmetricKey), RSAEncryptionPadding.OaepSHA256),
+            Convert.FromBase64String(encryption.InitializationVector));
 
     private TokenInfo IssueAccessToken(string nip)
     {
