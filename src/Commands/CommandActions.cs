@@ -67,9 +67,9 @@ public partial class CommandActions
     #region BatchDownloadInvoice
             public Func<ParseResult, CancellationToken, Task<int>> BatchDownloadInvoiceAction => async (parseResult, cancellationToken) =>
             {
-                // Only cts.Token, with its fixed 20-second limit, is passed on. The
-                // cancellationToken supplied by System.CommandLine is not passed down.
-                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+                // The cancellationToken supplied by System.CommandLine is passed down with no fixed
+                // limit of its own, so the export can take the five minutes that its wait allows.
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 CancellationToken cancellationtoken = cts.Token;
                 // The date option is read as a DateTime, so System.CommandLine parses it. dateTo
                 // is read as a string and parsed here with the current culture.
@@ -157,13 +157,17 @@ public partial class CommandActions
                     
                     // Every non-200 status waits five seconds before the loop condition is
                     // checked. A terminal error code therefore still waits once before the method
-                    // falls through to the package logging.
+                    // reports it.
                     if (exportStatus.Status.Code != 200)
                         await Task.Delay(TimeSpan.FromSeconds(5));
                 }
                 while (exportStatus.Status.Code == 100 && DateTime.UtcNow - startTime < timeout);
-                // This line and the download that follows read exportStatus.Package on every exit
-                // from the loop, including a timeout at code 100 or an error code.
+                // A timeout at code 100 or an error code prints the status and leaves no package to read.
+                if (exportStatus.Status.Code != 200)
+                {
+                    Console.WriteLine($"{exportStatus.Status.Code}, Opis: {exportStatus.Status.Description}");
+                    return 1;
+                }
                 Log.Information("Informacje o eksporcie: Ilość faktur: {invoiceCount}, Ostatnia data fakturowania w paczce: {lastInvoicing}, Data trwałego przechowywania ostatniej faktury w paczce: {LastPermanentStorageDate}",
                     exportStatus.Package.InvoiceCount,
                     exportStatus.Package.LastInvoicingDate,
@@ -181,6 +185,8 @@ public partial class CommandActions
                 await using var file = new FileStream(tempZipPath, FileMode.Create, FileAccess.Write);
                 // WriteTo copies the whole underlying buffer regardless of Position.
                 decryptedArchiveStream.WriteTo(file);
+                // The file is complete on disk before its path is printed.
+                file.Flush();
                 Console.WriteLine(tempZipPath);
                 Log.Information("Zapisano tymczasowy plik ZIP: {TempPath}", tempZipPath);
 
@@ -344,16 +350,8 @@ public partial class CommandActions
                     return 1;
                 }
 
-                // A session is opened on first send and reused for every later send in the process
-                // until EndSession closes it.
-                if (ClientStatus.OpenOnlineSessionResponse == null)
-                {
-                    bool sessionOpened = await SessionHelper.OpenSession(_cryptographyService, _ksefClient);
-                    if (!sessionOpened) return 1;
-                }
-
-                // The access token is refreshed after the session check, so OpenSession runs with
-                // whatever token is stored at that moment.
+                // The access token is refreshed before the session check, so OpenSession runs with
+                // a valid token.
                 if (ClientStatus.AccessTokenExpiry != null && ClientStatus.AccessTokenExpiry <= DateTime.Now)
                 {
                     Log.Information("Odświeżanie tokenu dostępu...");
@@ -362,6 +360,14 @@ public partial class CommandActions
                         cancellationToken);
                     ClientStatus.AccessToken = refreshResponse.AccessToken.Token;
                     ClientStatus.AccessTokenExpiry = refreshResponse.AccessToken.ValidUntil;
+                }
+
+                // A session is opened on first send and reused for every later send in the process
+                // until EndSession closes it.
+                if (ClientStatus.OpenOnlineSessionResponse == null)
+                {
+                    bool sessionOpened = await SessionHelper.OpenSession(_cryptographyService, _ksefClient);
+                    if (!sessionOpened) return 1;
                 }
 
                 #region Przygotowanie faktury
@@ -1021,10 +1027,9 @@ public partial class CommandActions
 
                 if (status.Status.Code != 200)
                 {
-                    // A non-200 final status prints its code and description and returns 0, so the
-                    // exit code does not signal the failure.
+                    // A non-200 final status prints its code and description and returns 1.
                     Console.WriteLine($"{status.Status.Code}, Opis: {status.Status.Description}");
-                    return 0;
+                    return 1;
                 }
                     
                 Log.Information("Pobieranie access token...");

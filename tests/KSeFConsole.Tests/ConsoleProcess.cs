@@ -21,15 +21,18 @@ public sealed class ConsoleProcess : IDisposable
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("ksef-console").FullName;
 
-    public ConsoleProcess()
+    /// <param name="accessTokenSeconds">How long the stand-in's access tokens last, when not its 15 minutes.</param>
+    public ConsoleProcess(int? accessTokenSeconds = null)
     {
-        _process = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "KSeFConsole.dll"))
+        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "KSeFConsole.dll"))
         {
             WorkingDirectory = Folder,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
-        })!;
+        };
+        if (accessTokenSeconds != null) start.Environment["KSEF_ACCESS_TOKEN_SECONDS"] = accessTokenSeconds.ToString();
+        _process = Process.Start(start)!;
     }
 
     public void Send(string line) => _process.StandardInput.WriteLine(line);

@@ -24,6 +24,18 @@ public class InvoiceTests
     }
 
     [Fact]
+    public void TheFirstInvoiceAfterTheAccessTokenExpiredIsSentWithARefreshedToken()
+    {
+        using var program = new ConsoleProcess(accessTokenSeconds: 1);
+        program.Login(Seller);
+        Thread.Sleep(TimeSpan.FromSeconds(2));
+
+        var sent = program.SendInvoice(Invoice(Seller, Buyer, Today));
+
+        Assert.Equal(200, program.Status(sent).GetProperty("Status").GetProperty("Code").GetInt32());
+    }
+
+    [Fact]
     public void BothUposNameTheKsefNumber()
     {
         using var program = new ConsoleProcess();

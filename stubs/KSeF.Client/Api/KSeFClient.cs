@@ -30,13 +30,15 @@ public class KSeFClient : IKSeFClient
     internal static readonly RSA ServiceKey = RSA.Create(2048);
 
     private const int ExportPartSize = 64 * 1024;
-    private static readonly TimeSpan AccessTokenLifetime = TimeSpan.FromMinutes(15);
+    /// <summary>15 minutes, or the seconds that the KSEF_ACCESS_TOKEN_SECONDS variable gives.</summary>
+    private static readonly TimeSpan AccessTokenLifetime = TimeSpan.FromSeconds(
+        int.TryParse(Environment.GetEnvironmentVariable("KSEF_ACCESS_TOKEN_SECONDS"), out var seconds) ? seconds : 15 * 60);
     private static readonly TimeSpan RefreshTokenLifetime = TimeSpan.FromDays(7);
 
     private readonly CryptographyService _cryptography = new();
     private readonly HashSet<string> _challenges = new();
     private readonly Dictionary<string, AuthOperation> _authOperations = new();
-    private readonly Dictionary<string, string> _accessTokens = new();
+    private readonly Dictionary<string, (string Nip, DateTimeOffset ValidUntil)> _accessTokens = new();
     private readonly Dictionary<string, string> _refreshTokens = new();
     private readonly Dictionary<string, OnlineSession> _sessions = new();
     private readonly List<InvoiceRecord> _invoices = new();
@@ -254,13 +256,14 @@ public class KSeFClient : IKSeFClient
     private TokenInfo IssueAccessToken(string nip)
     {
         var accessToken = new TokenInfo(NewToken(), DateTimeOffset.Now + AccessTokenLifetime);
-        _accessTokens[accessToken.Token] = nip;
+        _accessTokens[accessToken.Token] = (nip, accessToken.ValidUntil);
         return accessToken;
     }
 
     private string NipOf(string accessToken) =>
-        _accessTokens.GetValueOrDefault(accessToken ?? "")
-        ?? throw new KsefApiException("Brak lub nieznany token dostępowy", HttpStatusCode.Unauthorized);
+        _accessTokens.TryGetValue(accessToken ?? "", out var token) && token.ValidUntil > DateTimeOffset.Now
+            ? token.Nip
+            : throw new KsefApiException("Brak, nieznany lub wygasły token dostępowy", HttpStatusCode.Unauthorized);
 
     private OnlineSession SessionOf(string sessionReferenceNumber, string accessToken)
     {
