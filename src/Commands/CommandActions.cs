@@ -69,8 +69,7 @@ public partial class CommandActions
             {
                 // The cancellationToken supplied by System.CommandLine is passed down with no fixed
                 // limit of its own, so the export can take the five minutes that its wait allows.
-                using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                CancellationToken cancellationtoken = cts.Token;
+                CancellationToken cancellationtoken = cancellationToken;
                 // The date option is read as a DateTime, so System.CommandLine parses it. dateTo
                 // is read as a string and parsed here with the current culture.
                 var dateValue = parseResult.GetValue<DateTime>("date");
