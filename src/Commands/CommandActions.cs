@@ -69,7 +69,6 @@ public partial class CommandActions
             {
                 // The cancellationToken supplied by System.CommandLine is passed down with no fixed
                 // limit of its own, so the export can take the five minutes that its wait allows.
-                CancellationToken cancellationtoken = cancellationToken;
                 // The date option is read as a DateTime, so System.CommandLine parses it. dateTo
                 // is read as a string and parsed here with the current culture.
                 var dateValue = parseResult.GetValue<DateTime>("date");
@@ -86,7 +85,7 @@ public partial class CommandActions
                 }
                 var verbose = parseResult.GetValue<bool>("-v");
                 if (verbose) Console.WriteLine(parseResult.ToString());
-                return await BatchDownloadInvoiceAsync(dateValue, dateTo, cancellationtoken);
+                return await BatchDownloadInvoiceAsync(dateValue, dateTo, cancellationToken);
             };
 
             
@@ -915,8 +914,7 @@ public partial class CommandActions
                 // Only the first caret is removed.
                 if (!string.IsNullOrWhiteSpace(pass) && pass.StartsWith('^'))
                 {
-                    var temp = pass;
-                    pass = temp[1..(temp.Length)];
+                    pass = pass[1..];
                 }
 
                 
@@ -978,7 +976,6 @@ public partial class CommandActions
                 // The NIP is stored before authentication, so it stays set even if the login later
                 // fails.
                 ClientStatus.Nip = contextIdentifier;
-                string nip = contextIdentifier;
                 
                 Log.Information("Pobieranie challenge z KSeF...");
                 var challenge = await _ksefClient.GetAuthChallengeAsync();
@@ -987,7 +984,7 @@ public partial class CommandActions
                 var unsignedAuthTokenRequest = AuthTokenRequestBuilder
                     .Create()
                     .WithChallenge(challenge.Challenge)
-                    .WithContext(AuthenticationTokenContextIdentifierType.Nip, nip)
+                    .WithContext(AuthenticationTokenContextIdentifierType.Nip, contextIdentifier)
                     .WithIdentifierType(AuthenticationTokenSubjectIdentifierTypeEnum.CertificateSubject)
                     .Build();
                     
@@ -1056,7 +1053,7 @@ public partial class CommandActions
                 PersonalPermissionsQueryRequest x = new();
                 // The query asks only for permissions in the Inactive state, and only the first
                 // page of up to 20.
-                x.PermissionState = KSeF.Client.Core.Models.Permissions.Person.PersonPermissionState.Inactive;
+                x.PermissionState = PersonPermissionState.Inactive;
                 
                 // The result is discarded, and the command always returns 0 unless the call
                 // throws.
@@ -1124,7 +1121,7 @@ public partial class CommandActions
 
                 // The bytes are the UTF-8 re-encoding of the decoded text. The hash in both links
                 // is taken from these bytes, so it must match what the invoice sender hashed.
-                var xmlBytes = new MemoryStream(Encoding.UTF8.GetBytes(fa)).ToArray();
+                var xmlBytes = Encoding.UTF8.GetBytes(fa);
 
                 var invoiceMetadata = _cryptographyService.GetMetaData(xmlBytes);
 
