@@ -135,7 +135,7 @@ public partial class CommandActions
                 Log.Information("Utworzono filtry zapytania o faktury: {@invoiceQueryFilters}", invoiceQueryFilters);
                 
                 // Wysyłanie zapytania o eksport faktur
-                var invoicesForSellerResponse = await _ksefClient.ExportInvoicesAsync(
+                var invoiceExportResponse = await _ksefClient.ExportInvoicesAsync(
                     invoiceExportRequest,
                     ClientStatus.AccessToken,
                     cancellationToken);
@@ -148,7 +148,7 @@ public partial class CommandActions
                 do
                 {
                     exportStatus = await _ksefClient.GetInvoiceExportStatusAsync(
-                        invoicesForSellerResponse.ReferenceNumber,
+                        invoiceExportResponse.ReferenceNumber,
                         ClientStatus.AccessToken,
                         cancellationToken);
                     Log.Information($"Status: {exportStatus.Status.Code} - {exportStatus.Status.Description} | upłynęło: {DateTime.UtcNow - startTime:mm\\:ss}");
@@ -373,22 +373,22 @@ public partial class CommandActions
                 // 1) KOD ŹRÓDŁOWY FAKTURY - xmlBytes
                 var fa = Encoding.UTF8.GetString(Convert.FromBase64String(xml));
                 // The regex takes the first <P_1> element whose text is three hyphen-separated
-                // digit groups. If there is no such element, compareResult stays true and the
+                // digit groups. If there is no such element, offlineMode stays true and the
                 // invoice is sent in offline mode.
                 var dateMatch = P1Regex().Match(fa);
-                var compareResult = true;
+                var offlineMode = true;
                 
                 if (dateMatch.Success)
                 {
                     // DateTime.Parse uses the current culture and throws on a value like
                     // 2024-13-45. Nothing here catches that, so the command fails before anything
                     // is sent.
-                    var invoiceDateCmp = DateTime.Parse(dateMatch.Groups[1].Value).Date;
+                    var invoiceDate = DateTime.Parse(dateMatch.Groups[1].Value).Date;
                     var now = DateTime.Now.Date;
                     // Offline mode is set whenever the P_1 issue date differs from today's local
                     // date. For example, an invoice dated 2024-03-01 sent on 2024-03-02 gets true,
                     // and one sent on the day it is dated gets false.
-                    compareResult = invoiceDateCmp != now;
+                    offlineMode = invoiceDate != now;
                 }else{
                     Log.Warning("Nie można określić daty wystawienia faktury. Domyślnie ustawiono tryb offline.");
                 }
@@ -414,7 +414,7 @@ public partial class CommandActions
                     .WithInvoiceHash(invoiceSha.HashSHA, invoiceSha.FileSize)
                     .WithEncryptedDocumentHash(invoiceEncryptionSHA.HashSHA, invoiceEncryptionSHA.FileSize)
                     .WithEncryptedDocumentContent(Convert.ToBase64String(encryptedXmlBytes))
-                    .WithOfflineMode(compareResult)
+                    .WithOfflineMode(offlineMode)
                     .Build();
 
                 try
@@ -426,7 +426,7 @@ public partial class CommandActions
                         ClientStatus.AccessToken,
                         cancellationToken);
                     
-                    Log.Information("200: {referenceNumber} {s}", ClientStatus.OpenOnlineSessionResponse.ReferenceNumber, invoiceResponse.ReferenceNumber);
+                    Log.Information("200: {referenceNumber} {invoiceReferenceNumber}", ClientStatus.OpenOnlineSessionResponse.ReferenceNumber, invoiceResponse.ReferenceNumber);
                     // Success output is the prefix 200 followed by the session reference and then
                     // the invoice reference, separated by spaces. Scripts parse this line.
                     Console.WriteLine("200: " + ClientStatus.OpenOnlineSessionResponse.ReferenceNumber + " " + invoiceResponse.ReferenceNumber);
@@ -573,7 +573,7 @@ public partial class CommandActions
                     {
                         // The logged range shows the page index and the next page index, not
                         // record numbers.
-                        Log.Information("Zapytanie o faktury z offsetem: {i}-{i1}", pageOffset, pageOffset+1);
+                        Log.Information("Zapytanie o faktury z offsetem: {pageOffset}-{nextPageOffset}", pageOffset, pageOffset+1);
                         var invoiceResponse = await _ksefClient.QueryInvoiceMetadataAsync(
                             invoiceQueryFilters,
                             accessToken: ClientStatus.AccessToken,
@@ -684,7 +684,7 @@ public partial class CommandActions
                 {
                     try
                     {
-                        Log.Information("Zapytanie o faktury z offsetem: {i}-{i1}", pageOffset, pageOffset+1);
+                        Log.Information("Zapytanie o faktury z offsetem: {pageOffset}-{nextPageOffset}", pageOffset, pageOffset+1);
                         var invoiceResponse = await _ksefClient.QueryInvoiceMetadataAsync(
                             invoiceQueryFilters,
                             accessToken: ClientStatus.AccessToken,
@@ -787,7 +787,7 @@ public partial class CommandActions
             public Func<ParseResult, CancellationToken, Task<int>> InvoiceUPOKsefAction => async (parseResult, cancellationToken) =>
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-                CancellationToken cancellationToken1 = cts.Token;
+                CancellationToken cancellationtoken = cts.Token;
                 var ksefInvoiceNumber = parseResult.GetValue<string?>("ksefNumber");
                 var sessionReferenceNumber = parseResult.GetValue<string?>("sessionReferenceNumber");
                 if(string.IsNullOrWhiteSpace(ksefInvoiceNumber))
@@ -803,7 +803,7 @@ public partial class CommandActions
 
                 var verbose = parseResult.GetValue<bool>("-v");
                 if (verbose) Console.WriteLine(parseResult.ToString());
-                return await InvoiceUPOKsefAsync(ksefInvoiceNumber, sessionReferenceNumber, cancellationToken1);
+                return await InvoiceUPOKsefAsync(ksefInvoiceNumber, sessionReferenceNumber, cancellationtoken);
             };
             
             private async Task<int> InvoiceUPOKsefAsync(string ksefInvoiceNumber, string sessionReferenceNumber, CancellationToken cancellationToken)
@@ -871,7 +871,7 @@ public partial class CommandActions
             
             private async Task<int> InvoiceUPORefAsync(string referenceNumber, string sessionReferenceNumber, CancellationToken cancellationToken)
             {
-                Log.Information("{command}, referenceNumber: {ksefInvoiceNumber}, sessionReferenceNumber: {sessionReferenceNumber}", nameof(InvoiceUPORefAsync), referenceNumber, sessionReferenceNumber);
+                Log.Information("{command}, referenceNumber: {referenceNumber}, sessionReferenceNumber: {sessionReferenceNumber}", nameof(InvoiceUPORefAsync), referenceNumber, sessionReferenceNumber);
                 // No login check is made before the call, so a missing token reaches the server as
                 // an empty or null token.
                 if (ClientStatus.AccessTokenExpiry != null && ClientStatus.AccessTokenExpiry <= DateTime.Now)
@@ -922,11 +922,11 @@ public partial class CommandActions
                 var verbose = parseResult.GetValue<bool>("-v");
                 if (verbose) Console.WriteLine(parseResult.ToString());
 
-                var generate_log = parseResult.GetValue<bool>("-log");
+                var generateLog = parseResult.GetValue<bool>("-log");
                 
                 // With -log, the global logger is rebuilt at Information level. If the log file
                 // cannot be opened, the logger has no sink and logging is silently dropped.
-                if (generate_log)
+                if (generateLog)
                 {
                     AppLogging.LevelSwitch.MinimumLevel = LogEventLevel.Information;
                     var loggerConfiguration = new LoggerConfiguration()
@@ -990,11 +990,11 @@ public partial class CommandActions
                     
                 var unsignedAuthTokenRequestXml =
                     AuthenticationTokenRequestSerializer.SerializeToXmlString(unsignedAuthTokenRequest);
-                var keyPathPath = Path.GetFullPath(keyPath);
-                var cerPathPath = Path.GetFullPath(cerPath);
+                var keyFullPath = Path.GetFullPath(keyPath);
+                var cerFullPath = Path.GetFullPath(cerPath);
                 
-                var key = await File.ReadAllTextAsync(keyPathPath); 
-                var cerPem = await File.ReadAllTextAsync(cerPathPath);
+                var key = await File.ReadAllTextAsync(keyFullPath); 
+                var cerPem = await File.ReadAllTextAsync(cerFullPath);
                 // The certificate PEM and the encrypted private-key PEM are combined into one
                 // certificate with a key. A wrong password throws here, before any request is
                 // signed.
@@ -1050,14 +1050,14 @@ public partial class CommandActions
             
             private async Task<int> PermissionsAsync(CancellationToken cancellationToken)
             {   
-                PersonalPermissionsQueryRequest x = new();
+                PersonalPermissionsQueryRequest permissionsQueryRequest = new();
                 // The query asks only for permissions in the Inactive state, and only the first
                 // page of up to 20.
-                x.PermissionState = PersonPermissionState.Inactive;
+                permissionsQueryRequest.PermissionState = PersonPermissionState.Inactive;
                 
                 // The result is discarded, and the command always returns 0 unless the call
                 // throws.
-                await _ksefClient.SearchGrantedPersonalPermissionsAsync(x, ClientStatus.AccessToken, 0, 20, cancellationToken);
+                await _ksefClient.SearchGrantedPersonalPermissionsAsync(permissionsQueryRequest, ClientStatus.AccessToken, 0, 20, cancellationToken);
                 return 0;
             }
             #endregion
@@ -1125,11 +1125,11 @@ public partial class CommandActions
 
                 var invoiceMetadata = _cryptographyService.GetMetaData(xmlBytes);
 
-                var keyPathPath = Path.GetFullPath(keyPath);
-                var cerPathPath = Path.GetFullPath(certPath);
+                var keyFullPath = Path.GetFullPath(keyPath);
+                var cerFullPath = Path.GetFullPath(certPath);
                 
-                var key = await File.ReadAllTextAsync(keyPathPath, cancellationToken);
-                var cerPem = await File.ReadAllTextAsync(cerPathPath, cancellationToken);
+                var key = await File.ReadAllTextAsync(keyFullPath, cancellationToken);
+                var cerPem = await File.ReadAllTextAsync(cerFullPath, cancellationToken);
                 var cert = System.Security.Cryptography.X509Certificates.X509Certificate2
                     .CreateFromEncryptedPem(cerPem, key, pass);
                 // The serial number of the signing certificate identifies it in the certificate
